@@ -80,7 +80,7 @@ namespace CaoProv.Amazon.AWSIoT.IoT
                 string defalut_rootCaUri = Properties.Settings.Default.RootCaURI;
                 // CodeBase is a file URI, so it is wrapped in a Uri and LocalPath is used to get a
                 // plain directory path.
-                Uri currentDir = new Uri(Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase));
+                Uri currentDir = new Uri(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath));
                 string policy = File.ReadAllText(Path.Combine(currentDir.LocalPath, Properties.Settings.Default.PolicyFile));
                 awsConfig?.createThing(thingName, caPath, certPath, privateKeyPath, publicKeyPath, defalut_rootCaUri, policy);
             }
@@ -173,7 +173,7 @@ namespace CaoProv.Amazon.AWSIoT.IoT
             {
                 Uri endpointUrl = new Uri(string.Format("https://" + endpoint));
 
-                var proxy = WebRequest.GetSystemWebProxy().GetProxy(endpointUrl);
+                var proxy = WebRequest.GetSystemWebProxy().GetProxy(endpointUrl) ?? endpointUrl;
 
                 var httpTimeout = Properties.Settings.Default.HttpReadWriteTimeout;
 

@@ -317,7 +317,7 @@ namespace CaoProv.Amazon.AWSIoT.IoT
             NativeMethods.Win32API.SetDllDirectory(null);
             // CodeBase is a file URI, so it is parsed as a Uri and its LocalPath gives a normal
             // file-system path.
-            Uri uri = new Uri(Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase));
+            Uri uri = new Uri(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath));
             NativeMethods.Win32API.SetDllDirectory(uri.LocalPath);
         }
 
