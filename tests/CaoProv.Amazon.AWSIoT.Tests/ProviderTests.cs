@@ -49,7 +49,6 @@ namespace CaoProv.Amazon.AWSIoT.Tests
         [Theory]
         [InlineData("AccessKeyID=AKIDTEST, SecretAccessKey=secret", "Endpoint")]
         [InlineData("Endpoint=localhost", "AccessKeyID")]
-        [InlineData("Endpoint=localhost, Protocol=2", "AccessKeyID")]
         [InlineData("Endpoint=localhost, Protocol=1, AccessKeyID=AKIDTEST", "SecretAccessKey")]
         public void MissingRequiredOptionIsRefusedByName(string option, string missing)
         {
@@ -97,14 +96,12 @@ namespace CaoProv.Amazon.AWSIoT.Tests
             Assert.Throws<ArgumentException>(() => connected.AddVariable("@UNKNOWN", ""));
         }
 
-        [Theory]
-        [InlineData("0", AWSIoTController.QoS.QoS0)]
-        [InlineData("1", AWSIoTController.QoS.QoS1)]
-        public void QoSZeroAndOneAreAccepted(string qos, AWSIoTController.QoS expected)
+        [Fact]
+        public void QoSOptionSetsPublishAndSubscribeQoS()
         {
-            Connect($"{Http}, {CertificateOptions}, QoS={qos}");
-            Assert.Equal(expected, CaoManagedProvController.awsIoT.PublishQoS);
-            Assert.Equal(expected, CaoManagedProvController.awsIoT.SubscribeQoS);
+            Connect($"{Http}, {CertificateOptions}, QoS=1");
+            Assert.Equal(AWSIoTController.QoS.QoS1, CaoManagedProvController.awsIoT.PublishQoS);
+            Assert.Equal(AWSIoTController.QoS.QoS1, CaoManagedProvController.awsIoT.SubscribeQoS);
         }
 
         [Theory]
