@@ -434,8 +434,8 @@ namespace CaoProv.Amazon.AWSIoT.IoT
 
         private void ConnectMqtt(NativeMethods.AwsMqttClientModule.ST_AWSIOT_MQTT_OPTION param)
         {
-            // The handle is stored before it is checked, so a failed connect still leaves a
-            // non-zero handle and createMqtt will then refuse to run again until Close.
+            // The handle is stored before it is checked; a failed connect destroys the client and
+            // clears it again, because the throwing constructor leaves no one to call Close.
             handle = NativeMethods.AwsMqttClientModule.CreatetMqttClient(ref param);
             if (handle == IntPtr.Zero)
             {
@@ -445,7 +445,15 @@ namespace CaoProv.Amazon.AWSIoT.IoT
             var result = NativeMethods.AwsMqttClientModule.MqttConnect();
             if (result != 0)
             {
-                nativeErrorAssert("MqttConnect", (int)result);
+                try
+                {
+                    nativeErrorAssert("MqttConnect", (int)result);
+                }
+                finally
+                {
+                    NativeMethods.AwsMqttClientModule.DestoryMqttClient(handle);
+                    handle = IntPtr.Zero;
+                }
             }
         }
 
@@ -644,8 +652,9 @@ namespace CaoProv.Amazon.AWSIoT.IoT
             if (this.disposed)
                 return;
 
-            // Only the handle field is cleared; the native client is released only by Close, which
-            // should therefore be called before Dispose.
+            // A native client that Close did not release is destroyed here, so it is not lost.
+            if (handle != IntPtr.Zero)
+                NativeMethods.AwsMqttClientModule.DestoryMqttClient(handle);
             handle = IntPtr.Zero;
             this.disposed = true;
         }

@@ -70,6 +70,7 @@ static struct {
     struct { int mid, status; } acks[NACKS];  /* recent acks, by message id */
     unsigned ack_next;
     struct sub *subs;
+    uintptr_t handle;                   /* the current client's handle: each create takes a new one */
 } g = { .life = PTHREAD_RWLOCK_INITIALIZER, .mu = PTHREAD_MUTEX_INITIALIZER };
 
 static pthread_once_t once = PTHREAD_ONCE_INIT;
@@ -318,6 +319,7 @@ EXPORT const char *GetAwsIoTDeviceSdkVersionString(void)
 EXPORT void *CreatetMqttClient(ST_AWSIOT_MQTT_OPTION *o)
 {
     struct mosquitto *m = NULL;
+    uintptr_t h;
     pthread_once(&once, init_once);
     if (!o) return NULL;
     pthread_rwlock_wrlock(&g.life);
@@ -345,9 +347,10 @@ EXPORT void *CreatetMqttClient(ST_AWSIOT_MQTT_OPTION *o)
     g.mosq = m;
     g.connected = 0;
     g.connack = -1;
+    h = ++g.handle;
     pthread_mutex_unlock(&g.mu);
     pthread_rwlock_unlock(&g.life);
-    return &g;
+    return (void *)h;
 fail:
     if (m) mosquitto_destroy(m);
     pthread_rwlock_unlock(&g.life);
@@ -482,11 +485,11 @@ EXPORT uint32_t DestoryMqttClient(void *handle)
 {
     pthread_once(&once, init_once);
     pthread_rwlock_wrlock(&g.life);
-    if (!handle || handle != (void *)&g || !g.mosq) {
+    if (!handle) {
         pthread_rwlock_unlock(&g.life);
         return (uint32_t)MQ_NULL_VALUE;
     }
-    destroy_client();
+    if (handle == (void *)g.handle && g.mosq) destroy_client();  /* a replaced client is gone already */
     pthread_rwlock_unlock(&g.life);
     return MQ_OK;
 }

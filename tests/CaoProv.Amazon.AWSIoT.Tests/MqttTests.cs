@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Concurrent;
 using System.ComponentModel;
+using CaoProv.Amazon.AWSIoT.IoT;
 using Xunit;
+using Native = CaoProv.Amazon.AWSIoT.IoT.AWSIoTMqttClientWrapper.NativeMethods.AwsMqttClientModule;
 
 namespace CaoProv.Amazon.AWSIoT.Tests
 {
@@ -114,6 +116,18 @@ namespace CaoProv.Amazon.AWSIoT.Tests
         {
             var ex = ConnectFails<Win32Exception>($"Endpoint=localhost, Protocol=1, CA={Env("AWSIOT_CA")}, Certificate={Env(certificate)}, PrivateKey={Env(key)}");
             Assert.StartsWith("MqttConnect(-4", ex.Message);
+            // The failed client is destroyed, so there is none left to connect.
+            Assert.Equal(-2, (int)Native.MqttConnect());
+        }
+
+        [Fact]
+        public void DisposeWithoutCloseReleasesTheNativeClient()
+        {
+            using (new AWSIoTMqttClientWrapper("localhost", Env("AWSIOT_CA"), Env("AWSIOT_CERT"), Env("AWSIOT_KEY")))
+            {
+                Assert.True(Native.isMqttConnected());
+            }
+            Assert.False(Native.isMqttConnected());
         }
 
         [Fact]
