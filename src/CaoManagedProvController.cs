@@ -219,9 +219,9 @@ namespace CaoProv.Amazon.AWSIoT
                 { "DELETETHING",()=> DeleteThingExecute(data) },
                 { "GETTHINGLIST",()=>GetThingListExecute() },
             };
-            // Matching is case-insensitive because the command name is upper-cased first; ToUpper
-            // uses the current culture.
-            command = command.ToUpper();
+            // Matching is case-insensitive because the command name is upper-cased first, without
+            // the current culture, so that "i" still becomes "I".
+            command = command.ToUpperInvariant();
 
             if(!methodList.Keys.Contains(command))
             {

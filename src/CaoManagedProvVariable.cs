@@ -42,8 +42,9 @@ namespace CaoProv.Amazon.AWSIoT
                 OptionStringParser optionStringParser = new OptionStringParser(bstrOption);
                 // Only the Topic key of the option string is used; any other keys are ignored.
                 m_Option = optionStringParser["Topic"];
-                // "#" and "+" are subscribe wildcards, so they are refused in a publish topic.
-                if (CaoManagedProvController.awsIoT.canPublish(m_Option) == false)
+                // "#" and "+" are subscribe wildcards, so they are refused in a publish topic. Without
+                // a controller client the check is skipped, as writing then does nothing.
+                if (CaoManagedProvController.awsIoT?.canPublish(m_Option) == false)
                 {
                     throw new ArgumentException("Topic name can't any of the following characters : \"#+\"");
                 }

@@ -235,6 +235,8 @@ namespace CaoProv.Amazon.AWSIoT.IoT
                 catch (Exception ex)
                 {
                     Trace.TraceError(ex.ToString());
+                    // No one holds this half-built controller, so its account client is released here.
+                    awsConfig?.Dispose();
                     throw;
                 }
 
