@@ -90,10 +90,10 @@ namespace CaoProv.Amazon.AWSIoT
                 ParentObjectType Controller = ParentObjectType.Controller;
                 // The single "*" entry is a placeholder; get_VariableNames skips it, so no user
                 // variable name is ever reported from this list.
-                string[] systemVariableNameArray = { "*" };
-                foreach (string systemVarName in systemVariableNameArray)
+                string[] userVariableNameArray = { "*" };
+                foreach (string userVarName in userVariableNameArray)
                 {
-                    this.AddUserVariable(Controller, systemVarName);
+                    this.AddUserVariable(Controller, userVarName);
                 }
             }
             catch (Exception exception)
@@ -240,12 +240,12 @@ namespace CaoProv.Amazon.AWSIoT
                     string.Format("This Parameter is required. Parameter Name={0}", "Any of " + AddControllerSettings.getExecuteOnlyParameter()));
             }
             // Data may be a single topic string or an array of them. A non-string array, or a
-            // value that is neither, fails in converObjToT with an ArgumentException. A null data
+            // value that is neither, fails in convertObjToT with an ArgumentException. A null data
             // throws NullReferenceException at GetType.
             var topicNameList =
                 (data.GetType().IsArray)
-                ? converObjToT<IEnumerable<string>>(data).ToArray()
-                : new string[] { converObjToT<string>(data) };
+                ? convertObjToT<IEnumerable<string>>(data).ToArray()
+                : new string[] { convertObjToT<string>(data) };
 
             // Every incoming message becomes an OnMessage event whose Source is the topic and
             // whose Description is null.
@@ -266,8 +266,8 @@ namespace CaoProv.Amazon.AWSIoT
             }
             var topicNameList =
                 (data.GetType().IsArray)
-                ? converObjToT<IEnumerable<string>>(data).ToArray()
-                : new string[] { converObjToT<string>(data) };
+                ? convertObjToT<IEnumerable<string>>(data).ToArray()
+                : new string[] { convertObjToT<string>(data) };
             awsIoT.UnregisterSubscribe(topicNameList);
             return null;
         }
@@ -282,7 +282,7 @@ namespace CaoProv.Amazon.AWSIoT
             }
             // Data must be a string array of at least two items, the device name and then a base
             // directory. A shorter array throws IndexOutOfRangeException.
-            var arg = converObjToT<IEnumerable<string>>(data).ToArray();
+            var arg = convertObjToT<IEnumerable<string>>(data).ToArray();
             var name = arg[0];
             // The files go in a folder named after the device. For example, a name "dev1" with
             // base "C:\certs" gives "C:\certs\dev1".
@@ -304,7 +304,7 @@ namespace CaoProv.Amazon.AWSIoT
             {
                 throw new ArgumentException("Access key and secret access key are not set.");
             }
-            var name = converObjToT<string>(data);
+            var name = convertObjToT<string>(data);
             awsIoT.removeThing(name);
             return null;
         }
@@ -350,7 +350,7 @@ namespace CaoProv.Amazon.AWSIoT
         /// The as-cast fails with an empty-message ArgumentException both on a type mismatch and on
         /// null input.
         /// </summary>
-        private T converObjToT<T>(object obj) where T : class
+        private T convertObjToT<T>(object obj) where T : class
         {
             T result = obj as T;
             if (result == null)

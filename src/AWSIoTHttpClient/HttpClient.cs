@@ -49,7 +49,7 @@ namespace AWSIoTHttpClient
             }
         }
 
-        public void registerSubscribe(Action<int, string, string, DateTime> OnSubScribe, string[] topicList, int qos)
+        public void registerSubscribe(Action<int, string, string, DateTime> onSubscribe, string[] topicList, int qos)
         {
             throw new NotSupportedException("Subscribing is not supported over HTTPS.");
         }

@@ -14,7 +14,7 @@ namespace AWSIoTHttpClient
         /// <summary>
         /// The callback receives (number, payload, topic, time received).
         /// </summary>
-        void registerSubscribe(Action<int, string, string, DateTime> OnSubScribe, string[] topicList, int qos);
+        void registerSubscribe(Action<int, string, string, DateTime> onSubscribe, string[] topicList, int qos);
 
         void UnregisterSubscribe(string[] topicList);
 

@@ -165,7 +165,7 @@ namespace CaoProv.Amazon.AWSIoT.IoT
         /// with access keys, and "3" selects MQTT over WebSocket with keys and certificates. Any
         /// other number throws.
         /// </summary>
-        public AWSIoTController(string endpoint, string accessKey, string scretAccessKey, string protocol,
+        public AWSIoTController(string endpoint, string accessKey, string secretAccessKey, string protocol,
                                 string thingName, string rootCAPath, string thingCertPath, string privateKeyPath)
         {
             const int AWSIOT_MQTT = 0;
@@ -193,14 +193,14 @@ namespace CaoProv.Amazon.AWSIoT.IoT
                     new Func<IAWSIoTCommunicable>(
                         () =>
                         {
-                            return new HttpClient(accessKey, scretAccessKey, endpointUrl, proxy, httpTimeout);
+                            return new HttpClient(accessKey, secretAccessKey, endpointUrl, proxy, httpTimeout);
                         }
                     ),
                     new Func<IAWSIoTCommunicable>(
                         () =>
                         {
                             return new AWSIoTMqttClientWrapper(
-                                        accessKey, scretAccessKey, endpointUrl, proxy, rootCAPath, thingCertPath, privateKeyPath);
+                                        accessKey, secretAccessKey, endpointUrl, proxy, rootCAPath, thingCertPath, privateKeyPath);
                         }
                     )
                 };
@@ -214,14 +214,14 @@ namespace CaoProv.Amazon.AWSIoT.IoT
                     // Only certificate MQTT may run without keys, and only when both keys are
                     // empty. Any other combination builds the account client, which needs valid
                     // keys.
-                    if ((protocolId == AWSIOT_MQTT) && string.IsNullOrEmpty(accessKey) && string.IsNullOrEmpty(scretAccessKey))
+                    if ((protocolId == AWSIOT_MQTT) && string.IsNullOrEmpty(accessKey) && string.IsNullOrEmpty(secretAccessKey))
                     {
                         IsSetAccessKey = false;
                     }
                     else
                     {
                         awsConfig = new AWSIoTConfig(
-                            accessKey, scretAccessKey, endpointUrl, proxy, httpTimeout);
+                            accessKey, secretAccessKey, endpointUrl, proxy, httpTimeout);
                         IsSetAccessKey = true;
                     }
                     // A thing name is checked against the account only when keys are set. Without
@@ -267,10 +267,10 @@ namespace CaoProv.Amazon.AWSIoT.IoT
 
         public void RegisterSubscribe(Action<int, string, string, DateTime> onSubscribe, string[] topicList)
         {
-            foreach (var sbtList in topicList)
+            foreach (var topic in topicList)
             {
-                if (!canSubscribe(sbtList))
-                    throw new ArgumentException($"Invalid Topic : \"{sbtList}\"");
+                if (!canSubscribe(topic))
+                    throw new ArgumentException($"Invalid Topic : \"{topic}\"");
             }
 
             try

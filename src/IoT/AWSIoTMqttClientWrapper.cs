@@ -90,7 +90,7 @@ namespace CaoProv.Amazon.AWSIoT.IoT
                 [DllImport(MqttClientModuleName,
                     EntryPoint = "CreatetMqttClient",
                     CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, SetLastError = true)]
-                public static extern IntPtr CreatetMqttClient(ref ST_AWSIOT_MQTT_OPTION configrationOption);
+                public static extern IntPtr CreatetMqttClient(ref ST_AWSIOT_MQTT_OPTION configurationOption);
 
                 /// <summary>
                 /// This import has no SetLastError, so Marshal.GetLastWin32Error does not reflect
@@ -153,7 +153,7 @@ namespace CaoProv.Amazon.AWSIoT.IoT
                 /// Negative native results map here: -1 and -2 map directly, and values of -100 or
                 /// below map by their hundreds digit to a positive cause.
                 /// </summary>
-                public enum ResponseCodeKing
+                public enum ResponseCodeKind
                 {
                     FAILURE = -1, NULL_VALUE_ERROR = -2,
 
@@ -168,12 +168,12 @@ namespace CaoProv.Amazon.AWSIoT.IoT
                 /// (NETWORK_SSL_ERROR), -705 becomes 7 (AWS_MQTT_ERROR), and an unknown value such
                 /// as -1500 (15) or -50 falls back to FAILURE.
                 /// </summary>
-                public static ResponseCodeKing getErrorCause(Int32 nativeErrorCode)
+                public static ResponseCodeKind getErrorCause(Int32 nativeErrorCode)
                 {
-                    ResponseCodeKing? erroCode = null;
+                    ResponseCodeKind? errorCode = null;
                     if (nativeErrorCode == -1 || nativeErrorCode == -2)
                     {
-                        erroCode = (ResponseCodeKing)Enum.ToObject(typeof(ResponseCodeKing), nativeErrorCode);
+                        errorCode = (ResponseCodeKind)Enum.ToObject(typeof(ResponseCodeKind), nativeErrorCode);
                     }
                     else if (nativeErrorCode <= -100)
                     {
@@ -181,13 +181,13 @@ namespace CaoProv.Amazon.AWSIoT.IoT
                         // 4.
                         var awsCauseflag = nativeErrorCode / -100;
 
-                        erroCode = (ResponseCodeKing)Enum.ToObject(typeof(ResponseCodeKing), awsCauseflag);
+                        errorCode = (ResponseCodeKind)Enum.ToObject(typeof(ResponseCodeKind), awsCauseflag);
                         // A quotient with no enum member (for example 11 or above) is discarded so
                         // that the fallback applies.
-                        erroCode = Enum.IsDefined(typeof(ResponseCodeKing), erroCode) ? erroCode : null;
+                        errorCode = Enum.IsDefined(typeof(ResponseCodeKind), errorCode) ? errorCode : null;
                     }
 
-                    return (erroCode ?? ResponseCodeKing.FAILURE);
+                    return (errorCode ?? ResponseCodeKind.FAILURE);
                 }
             }
 
@@ -276,13 +276,13 @@ namespace CaoProv.Amazon.AWSIoT.IoT
         /// initialize AWS MqttWrapper for websocket protocol
         /// </summary>
         /// <param name="accessKey">AWS AccessKey</param>
-        /// <param name="scretAccessKey">AWS SecretAccessKey</param>
+        /// <param name="secretAccessKey">AWS SecretAccessKey</param>
         /// <param name="endpointUrl">AWS endpointurl</param>
         /// <param name="proxy">proxy address. </param>
         /// <param name="rootCAPath">Root Certificates Path</param>
         /// <param name="thingCertPath">Client Certificates Path</param>
         /// <param name="privateKeyPath">Private Key Path</param>
-        public AWSIoTMqttClientWrapper(string accessKey, string scretAccessKey, Uri endpointUrl, Uri proxy, string rootCAPath = "", string thingCertPath = "", string privateKeyPath = "")
+        public AWSIoTMqttClientWrapper(string accessKey, string secretAccessKey, Uri endpointUrl, Uri proxy, string rootCAPath = "", string thingCertPath = "", string privateKeyPath = "")
         {
             // Only the host part of the URL is used as the MQTT endpoint; the scheme, port and
             // path are ignored.
@@ -292,7 +292,7 @@ namespace CaoProv.Amazon.AWSIoT.IoT
             // If any credential or certificate path is missing, construction completes without a
             // connection instead of throwing.
             if (string.IsNullOrEmpty(accessKey) ||
-                string.IsNullOrEmpty(scretAccessKey) ||
+                string.IsNullOrEmpty(secretAccessKey) ||
                 string.IsNullOrEmpty(endpointUrl.Host) ||
                 string.IsNullOrEmpty(rootCAPath) ||
                 string.IsNullOrEmpty(thingCertPath) ||
@@ -305,7 +305,7 @@ namespace CaoProv.Amazon.AWSIoT.IoT
             if (endpointUrl.Host != proxy.Host)
                 proxyInfo = proxy;
 
-            createMqtt(accessKey, scretAccessKey, endpointUrl.Host, proxyInfo, rootCAPath, thingCertPath, privateKeyPath);
+            createMqtt(accessKey, secretAccessKey, endpointUrl.Host, proxyInfo, rootCAPath, thingCertPath, privateKeyPath);
         }
         /// <summary>
         /// SetDllDirectory(null) first restores the default search order, and the assembly's
@@ -389,16 +389,16 @@ namespace CaoProv.Amazon.AWSIoT.IoT
                 hostPort = (UInt16)proxy.Port;
             }
 
-            //get aws bucket region
+            //get aws region
             List<string> uri = endpoint.Split('.').ToList();
-            string awsBucketRegion = string.Empty;
+            string awsRegion = string.Empty;
             // Index 0 is never chosen as the region, because "amazonaws" is only matched from
             // position 1 onward.
             for (int i = 1; i < uri.Count; i++) //start at 1 to skip sub-domain
             {
                 if (uri[i].ToLower() == "amazonaws")
                 {
-                    awsBucketRegion = uri[i - 1];
+                    awsRegion = uri[i - 1];
                     break;
                 }
             }
@@ -420,7 +420,7 @@ namespace CaoProv.Amazon.AWSIoT.IoT
                 isMqttCleanSession = Settings.Default.isMqttCleanSession,
 
                 // for websocket
-                Region = awsBucketRegion,           // AWS Region Name, ie, 'ap-northeast-1'
+                Region = awsRegion,           // AWS Region Name, ie, 'ap-northeast-1'
                 AccessKey = AccessKey,
                 SecretAccessKey = SecretAccessKey,
                 SessionToken = string.Empty,        // optional
@@ -482,10 +482,10 @@ namespace CaoProv.Amazon.AWSIoT.IoT
         /// <summary>
         ///  Register topic Mqtt Subscribe
         /// </summary>
-        /// <param name="OnSubScribe">callback, parameter is (int, string, string, DateTime)</param>
+        /// <param name="onSubscribe">callback, parameter is (int, string, string, DateTime)</param>
         /// <param name="topicList">topic list (string array)</param>
         /// <param name="qos">message qos</param>
-        public void registerSubscribe(Action<int, string, string, DateTime> OnSubScribe, string[] topicList, int qos)
+        public void registerSubscribe(Action<int, string, string, DateTime> onSubscribe, string[] topicList, int qos)
         {
             // This is true if any requested topic is already registered, because Except drops
             // known topics and duplicates; a list with duplicates also lands here before the
@@ -507,10 +507,10 @@ namespace CaoProv.Amazon.AWSIoT.IoT
 
             // One delegate is shared by every topic in this call. It is stored in the static
             // subscriptionList, which keeps it reachable while the native side holds it. The first
-            // argument passed to OnSubScribe is always 1.
+            // argument passed to onSubscribe is always 1.
             NativeMethods.AwsMqttClientModule.SubscribeCallback cb = (payload, receiveTopic) =>
             {
-                OnSubScribe(1, payload, receiveTopic, DateTime.Now);
+                onSubscribe(1, payload, receiveTopic, DateTime.Now);
             };
 
             // Registration is not atomic: if a later topic fails, the exception leaves the earlier
@@ -578,23 +578,23 @@ namespace CaoProv.Amazon.AWSIoT.IoT
             string callWhere = $"{functionName}({nativeErrorCode}) Error ";
             switch (NativeMethods.AwsMqttClientUtil.getErrorCause(nativeErrorCode))
             {
-                case NativeMethods.AwsMqttClientUtil.ResponseCodeKing.AWS_CLIENT_CORE_ERROR:
-                case NativeMethods.AwsMqttClientUtil.ResponseCodeKing.AWS_MQTT_ERROR:
-                case NativeMethods.AwsMqttClientUtil.ResponseCodeKing.AWS_MQTT_SHADOW_ERROR:
+                case NativeMethods.AwsMqttClientUtil.ResponseCodeKind.AWS_CLIENT_CORE_ERROR:
+                case NativeMethods.AwsMqttClientUtil.ResponseCodeKind.AWS_MQTT_ERROR:
+                case NativeMethods.AwsMqttClientUtil.ResponseCodeKind.AWS_MQTT_SHADOW_ERROR:
                     callWhere += "An error occurred in Mqtt.";
                     // Mqtt error includes NETWORK_SSL_ERROR, NETWORK_TCP_ERROR, so go to next case.
-                    goto case NativeMethods.AwsMqttClientUtil.ResponseCodeKing.NETWORK_SSL_ERROR;
-                case NativeMethods.AwsMqttClientUtil.ResponseCodeKing.NETWORK_SSL_ERROR:
+                    goto case NativeMethods.AwsMqttClientUtil.ResponseCodeKind.NETWORK_SSL_ERROR;
+                case NativeMethods.AwsMqttClientUtil.ResponseCodeKind.NETWORK_SSL_ERROR:
                     var openSSLResult = getOpenSSLError();
                     if (openSSLResult.Item1 == 0 || string.IsNullOrEmpty(openSSLResult.Item2))
-                        goto case NativeMethods.AwsMqttClientUtil.ResponseCodeKing.NETWORK_TCP_ERROR;
+                        goto case NativeMethods.AwsMqttClientUtil.ResponseCodeKind.NETWORK_TCP_ERROR;
 
                     callWhere += $", {openSSLResult.Item2}, Error Code = {openSSLResult.Item1.ToString()}";
                     innerException = new OpenSSLException(nativeErrorCode, callWhere);
                     break;
 
-                case NativeMethods.AwsMqttClientUtil.ResponseCodeKing.NETWORK_TCP_ERROR:
-                case NativeMethods.AwsMqttClientUtil.ResponseCodeKing.NETWORK_GENERIC_ERROR:
+                case NativeMethods.AwsMqttClientUtil.ResponseCodeKind.NETWORK_TCP_ERROR:
+                case NativeMethods.AwsMqttClientUtil.ResponseCodeKind.NETWORK_GENERIC_ERROR:
                     var winsock2Result = getWinsock2Error();
                     // When there is no Winsock error either, the exception thrown is the generic
                     // Win32Exception.
@@ -605,9 +605,9 @@ namespace CaoProv.Amazon.AWSIoT.IoT
                     innerException = new SocketException(winsock2Result.Item1, callWhere);
                     break;
 
-                case NativeMethods.AwsMqttClientUtil.ResponseCodeKing.FAILURE:
-                case NativeMethods.AwsMqttClientUtil.ResponseCodeKing.NULL_VALUE_ERROR:
-                case NativeMethods.AwsMqttClientUtil.ResponseCodeKing.THREAD_ERROR:
+                case NativeMethods.AwsMqttClientUtil.ResponseCodeKind.FAILURE:
+                case NativeMethods.AwsMqttClientUtil.ResponseCodeKind.NULL_VALUE_ERROR:
+                case NativeMethods.AwsMqttClientUtil.ResponseCodeKind.THREAD_ERROR:
                     callWhere += "An unexpected error occurred. Please contact the administrator.";
                     break;
             }
@@ -644,7 +644,7 @@ namespace CaoProv.Amazon.AWSIoT.IoT
         }
 
         /// <summary>
-        /// Dispose mtehod.
+        /// Dispose method.
         /// </summary>
         /// <param name="disposing"></param>
         private void Dispose(bool disposing)

@@ -139,13 +139,13 @@ namespace CaoProv.Amazon.AWSIoT.Tests
         }
 
         [Theory]
-        [InlineData(-1, Util.ResponseCodeKing.FAILURE)]
-        [InlineData(-2, Util.ResponseCodeKing.NULL_VALUE_ERROR)]
-        [InlineData(-50, Util.ResponseCodeKing.FAILURE)]
-        [InlineData(-301, Util.ResponseCodeKing.NETWORK_TCP_ERROR)]
-        [InlineData(-499, Util.ResponseCodeKing.NETWORK_SSL_ERROR)]
-        [InlineData(-705, Util.ResponseCodeKing.AWS_MQTT_ERROR)]
-        [InlineData(-1500, Util.ResponseCodeKing.FAILURE)]
+        [InlineData(-1, Util.ResponseCodeKind.FAILURE)]
+        [InlineData(-2, Util.ResponseCodeKind.NULL_VALUE_ERROR)]
+        [InlineData(-50, Util.ResponseCodeKind.FAILURE)]
+        [InlineData(-301, Util.ResponseCodeKind.NETWORK_TCP_ERROR)]
+        [InlineData(-499, Util.ResponseCodeKind.NETWORK_SSL_ERROR)]
+        [InlineData(-705, Util.ResponseCodeKind.AWS_MQTT_ERROR)]
+        [InlineData(-1500, Util.ResponseCodeKind.FAILURE)]
         public void NativeErrorCodesMapToTheirCategory(int code, object cause)
         {
             Assert.Equal(cause, Util.getErrorCause(code));
