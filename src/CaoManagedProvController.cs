@@ -62,11 +62,10 @@ namespace CaoProv.Amazon.AWSIoT
         {
             try
             {
-                ParentObjectType Controller = ParentObjectType.Controller;
                 string[] systemVariableNameArray = { "@AWSIOT_VERSION", "@AWSSDK_VERSION", "@THINGNAME", "@ENDPOINT" };
                 foreach (string systemVarName in systemVariableNameArray)
                 {
-                    this.AddSystemVariable(Controller, systemVarName);
+                    this.AddSystemVariable(ParentObjectType.Controller, systemVarName);
                 }
             }
             catch (Exception exception)
@@ -87,13 +86,12 @@ namespace CaoProv.Amazon.AWSIoT
         {
             try
             {
-                ParentObjectType Controller = ParentObjectType.Controller;
                 // The single "*" entry is a placeholder; get_VariableNames skips it, so no user
                 // variable name is ever reported from this list.
                 string[] userVariableNameArray = { "*" };
                 foreach (string userVarName in userVariableNameArray)
                 {
-                    this.AddUserVariable(Controller, userVarName);
+                    this.AddUserVariable(ParentObjectType.Controller, userVarName);
                 }
             }
             catch (Exception exception)

@@ -63,9 +63,9 @@ namespace CaoProv.Amazon.AWSIoT.IoT
 
         private const int QoSMinValue = 0;
         /// <summary>
-        /// This evaluates to 1, so the accepted QoS range is 0 to 1.
+        /// The highest QoS offered, so the accepted QoS range is 0 to 1.
         /// </summary>
-        private const int QoSMaxValue = 1 - QoSMinValue;
+        private const int QoSMaxValue = (int)QoS.QoS1;
 
         /// <summary>
         /// Needs account keys. The policy document is read from a file next to the assembly, so a
@@ -77,12 +77,11 @@ namespace CaoProv.Amazon.AWSIoT.IoT
                 throw new ArgumentException("Access key and secret access key are not set.");
             try
             {
-                string defalut_rootCaUri = Properties.Settings.Default.RootCaURI;
                 // CodeBase is a file URI, so it is wrapped in a Uri and LocalPath is used to get a
                 // plain directory path.
                 Uri currentDir = new Uri(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath));
                 string policy = File.ReadAllText(Path.Combine(currentDir.LocalPath, Properties.Settings.Default.PolicyFile));
-                awsConfig?.createThing(thingName, caPath, certPath, privateKeyPath, publicKeyPath, defalut_rootCaUri, policy);
+                awsConfig?.createThing(thingName, caPath, certPath, privateKeyPath, publicKeyPath, Properties.Settings.Default.RootCaURI, policy);
             }
             catch (Exception ex)
             {
