@@ -420,7 +420,7 @@ namespace CaoProv.Amazon.AWSIoT.IoT
                 isMqttCleanSession = Settings.Default.isMqttCleanSession,
 
                 // for websocket
-                Region = awsRegion,           // AWS Region Name, ie, 'ap-northeast-1'
+                Region = awsRegion,                 // AWS Region Name, ie, 'ap-northeast-1'
                 AccessKey = AccessKey,
                 SecretAccessKey = SecretAccessKey,
                 SessionToken = string.Empty,        // optional
